@@ -1,0 +1,9 @@
+namespace BrineVik.Browser;
+
+public enum BrowserRecoveryAction
+{
+    ObserveOnly,
+    ReloadTab,
+    AskToReloadTab,
+    RecreateBrowser
+}

@@ -1,0 +1,8 @@
+namespace BrineVik.Browser;
+
+public enum LibrarySection
+{
+    Bookmarks,
+    History,
+    Downloads
+}
