@@ -1,0 +1,3 @@
+namespace BrineVik.Browser;
+
+public sealed record HistoryEntry(string Title, string Url, DateTimeOffset VisitedAt);

@@ -1,0 +1,3 @@
+namespace BrineVik.Browser;
+
+public sealed record UpdateVerificationResult(UpdateVerificationCode Code, BrowserUpdateManifest? Manifest = null);
