@@ -67,7 +67,7 @@ public sealed class LibraryWindow : Window
         tabs.Items.Add(new TabItem { Header = "Bookmarks", Content = bookmarks });
         tabs.Items.Add(new TabItem { Header = "History", Content = history });
         tabs.Items.Add(new TabItem { Header = "Downloads", Content = downloads });
-        tabs.SelectionChanged += (_, _) => Render();
+        tabs.SelectionChanged += (_, e) => { if (e.OriginalSource == tabs) Render(); };
         tabs.SelectedIndex = (int)section;
         Grid.SetRow(tabs, 2);
 
