@@ -136,10 +136,10 @@ public sealed class LibraryWindow : Window
 
     private void UpdateActions()
     {
-        var (name, count) = tabs.SelectedIndex switch
+        var (name, count) = (LibrarySection)tabs.SelectedIndex switch
         {
-            1 => ("Clear history", store.History.Count),
-            2 => ("Clear download list", store.Downloads.Count),
+            LibrarySection.History => ("Clear history", store.History.Count),
+            LibrarySection.Downloads => ("Clear download list", store.Downloads.Count),
             _ => ("Clear bookmarks", store.Bookmarks.Count),
         };
         clear.Content = name;
@@ -150,10 +150,10 @@ public sealed class LibraryWindow : Window
 
     private void ClearSelectedSection()
     {
-        var (name, action) = tabs.SelectedIndex switch
+        var (name, action) = (LibrarySection)tabs.SelectedIndex switch
         {
-            1 => ("browsing history", (Action)store.ClearHistory),
-            2 => ("download records", store.ClearDownloads),
+            LibrarySection.History => ("browsing history", (Action)store.ClearHistory),
+            LibrarySection.Downloads => ("download records", store.ClearDownloads),
             _ => ("bookmarks", store.ClearBookmarks),
         };
         if (MessageBox.Show(this, $"Clear all {name} from this browser profile? This cannot be undone.", $"Clear {name}", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
