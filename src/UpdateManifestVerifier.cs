@@ -120,8 +120,7 @@ public static partial class UpdateManifestVerifier
             manifest.Sha256,
             manifest.SizeBytes.ToString(CultureInfo.InvariantCulture)
         ];
-        var value = string.Join(separator, fields);
-        return Encoding.UTF8.GetBytes(value);
+        return Encoding.UTF8.GetBytes(string.Join(separator, fields));
     }
 
     public static async Task<UpdateVerificationResult> VerifyPackageAsync(
